@@ -79,6 +79,7 @@ static class Program
         failed = true;
         continue;
       }
+      if(directoriesToRename != null && directory != null) directoriesToRename[directory] = null; // the directory named by the spec keeps its name
 
       // for each file referenced by this file spec...
       foreach(string originalPath in paths)
