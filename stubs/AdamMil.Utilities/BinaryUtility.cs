@@ -1,8 +1,8 @@
 // Stand-in for the AdamMil.Utilities library, which no registry serves: only the members pad.cs calls, written from its calls.
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace AdamMil.Utilities
 {
@@ -26,15 +26,7 @@ public static class BinaryUtility
   {
     data = null;
     if(hex == null) return false;
-    if(ignoreWhitespace)
-    {
-      StringBuilder sb = new StringBuilder(hex.Length);
-      foreach(char c in hex)
-      {
-        if(!char.IsWhiteSpace(c)) sb.Append(c);
-      }
-      hex = sb.ToString();
-    }
+    if(ignoreWhitespace) hex = string.Concat(hex.Where(c => !char.IsWhiteSpace(c)));
     if((hex.Length & 1) != 0) return false;
 
     byte[] bytes = new byte[hex.Length / 2];
