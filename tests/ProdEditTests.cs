@@ -23,10 +23,13 @@ namespace Security.Tests
             foreach (string name in new[] { "A.png", "B.png" })
                 Assert.Equal(File.ReadAllBytes(tool.PathOf("out/" + name)), File.ReadAllBytes(tool.PathOf("again/" + name)));
 
+            byte[] images = File.ReadAllBytes(tool.PathOf("I_ITEM.RES")), palettes = File.ReadAllBytes(tool.PathOf("P_ITEM.RES"));
             File.Move(tool.PathOf("SMALL.png"), tool.PathOf("out/SMALL.png"));
             var (exit, output) = tool.ProdEdit("import", "I_ITEM.RES", "out");
             Assert.Equal(2, exit);
             Assert.Contains("is not 120x120 in size.", output);
+            Assert.Equal(images, File.ReadAllBytes(tool.PathOf("I_ITEM.RES")));
+            Assert.Equal(palettes, File.ReadAllBytes(tool.PathOf("P_ITEM.RES")));
         }
     }
 }

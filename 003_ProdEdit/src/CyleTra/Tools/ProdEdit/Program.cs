@@ -81,8 +81,8 @@ namespace BrameRio.ProdEdit
                 {
                     string[] files = Directory.GetFiles(args[2], "*.png");
 
-                    using (BinaryWriter imgWriter = new BinaryWriter(new FileStream(args[1], FileMode.Open, FileAccess.ReadWrite)))
-                    using (BinaryWriter palWriter = new BinaryWriter(new FileStream(palPath, FileMode.Open, FileAccess.ReadWrite)))
+                    using (BinaryWriter imgWriter = new BinaryWriter(new MemoryStream()))
+                    using (BinaryWriter palWriter = new BinaryWriter(new MemoryStream()))
                     {
                         imgWriter.Write((ushort)files.Length);
                         palWriter.Write((ushort)files.Length);
@@ -140,6 +140,12 @@ namespace BrameRio.ProdEdit
                             }
                             Console.WriteLine(Path.GetFileNameWithoutExtension(file));
                         }
+
+                        // the databases are written only once every file has been read, so a bad file leaves both as they were
+                        using (FileStream imgFile = new FileStream(args[1], FileMode.Open, FileAccess.ReadWrite))
+                            ((MemoryStream)imgWriter.BaseStream).WriteTo(imgFile);
+                        using (FileStream palFile = new FileStream(palPath, FileMode.Open, FileAccess.ReadWrite))
+                            ((MemoryStream)palWriter.BaseStream).WriteTo(palFile);
                     }
 
                     Console.WriteLine("Import complete.");
