@@ -192,8 +192,8 @@ static class Program
       // convert the file name to bytes using UTF-8
       int bytesCount = Encoding.UTF8.GetByteCount(name);
       // pad the buffer to 16 bytes because the cipher works with blocks
-      int paddedBytesCound = (bytesCount + 15) & ~15;
-      byte[] bytes = new byte[paddedBytesCound], encryptedBytes = new byte[paddedBytesCound];
+      int paddedBytesCount = (bytesCount + 15) & ~15;
+      byte[] bytes = new byte[paddedBytesCount], encryptedBytes = new byte[paddedBytesCount];
       Encoding.UTF8.GetBytes(name, 0, name.Length, bytes, 0);
 
       // perform encryption
@@ -460,7 +460,7 @@ static class Program
 
   static bool ParseArguments(string[] args)
   {
-    string lastArgument = null; // stores the password option (-p or -pf), if one was given
+    string passwordOption = null; // stores the password option (-p or -pf), if one was given
     int i = 0; // the index of the next argument to parse
 
     bool failed = false, forceHelp = false;
@@ -528,12 +528,12 @@ static class Program
           break;
 
         case "p": // use password
-          if(lastArgument != null)
+          if(passwordOption != null)
           {
             failed = true;
-            Console.WriteLine("ERROR: " + option + " cannot be used with " + lastArgument + ".");
+            Console.WriteLine("ERROR: " + option + " cannot be used with " + passwordOption + ".");
           }
-          lastArgument = option;
+          passwordOption = option;
           readPassword = true;
           break;
 
@@ -543,16 +543,16 @@ static class Program
             failed = true;
             Console.WriteLine("ERROR: Only one password can be specified.");
           }
-          else if(lastArgument != null)
+          else if(passwordOption != null)
           {
             failed = true;
-            Console.WriteLine("ERROR: " + option + " cannot be used with " + lastArgument + ".");
+            Console.WriteLine("ERROR: " + option + " cannot be used with " + passwordOption + ".");
           }
           else if(!ReadPasswordFile(args, ref i, out pwd))
           {
             failed = true;
           }
-          lastArgument = option;
+          passwordOption = option;
           break;
 
         case "r": // recursive
@@ -584,7 +584,7 @@ static class Program
 
     if(command == Command.Encrypt || command == Command.Decrypt)
     {
-      if(lastArgument == null && key == null)
+      if(passwordOption == null && key == null)
       {
         failed = true;
         Console.WriteLine("ERROR: No key was specified.");
@@ -653,22 +653,22 @@ static class Program
   {
     if(index < args.Length)
     {
-      string keyFile = args[index++];
+      string fileName = args[index++];
       try
       {
-        if(!File.Exists(keyFile))
+        if(!File.Exists(fileName))
         {
-          Console.WriteLine("ERROR: " + keyFile + " does not exist or cannot be accessed.");
+          Console.WriteLine("ERROR: " + fileName + " does not exist or cannot be accessed.");
         }
         else
         {
-          array = reader(keyFile);
+          array = reader(fileName);
           return true;
         }
       }
       catch(Exception ex)
       {
-        Console.WriteLine("ERROR: Unable to read " + keyFile + ". " + ex.Message);
+        Console.WriteLine("ERROR: Unable to read " + fileName + ". " + ex.Message);
       }
     }
     
@@ -811,7 +811,7 @@ static class Program
       while(--iterations >= 0)
       {
         // the body of the loop below was taken from the BTEA algorithm, and its use here was inspired by Corrected Block TEA
-        uint temp = 6 + 52 / (length+1);
+        uint rounds = 6 + 52 / (length+1);
         uint xi = pInts[length];
         do
         {
@@ -826,7 +826,7 @@ static class Program
           uint x0 = *pInts;
           xi = (pInts[p] += (xi >> 5 ^ x0 << 2) + (x0 >> 3 ^ xi << 4) ^ (s ^ x0) + (pState[p & 3 ^ e] ^ xi));
         }
-        while(--temp > 0);
+        while(--rounds > 0);
 
         // now permute the state based on s (which has been changed during the above passes)
         pState[0] = pInts[length - (s      & 3)];
