@@ -148,7 +148,7 @@ static class Program
     if(command == Command.Encrypt)
     {
       // encrypt the file name with AES in CBC mode, and to vary the resulting name, prepend 2 random bytes in the IV
-      byte[] iv = new byte[16], randomBytes = new byte[2];
+      byte[] iv = new byte[BlockSize], randomBytes = new byte[2];
       rng.GetBytes(randomBytes);
       iv[0] = randomBytes[0];
       iv[1] = randomBytes[1];
@@ -165,7 +165,7 @@ static class Program
       byte[] randomBytes; // get the random bytes
       if(!BinaryUtility.TryParseHex(name.Substring(0, 4), false, out randomBytes)) return null;
 
-      byte[] iv = new byte[16]; // use them to reconstruct the IV
+      byte[] iv = new byte[BlockSize]; // use them to reconstruct the IV
       iv[0] = randomBytes[0];
       iv[1] = randomBytes[1];
       using(ICryptoTransform transform = aes.CreateDecryptor(key, iv))
@@ -249,13 +249,13 @@ static class Program
         originalSize = dataSize = 0;
         if(file.Length >= FooterSize)
         {
-          file.Seek(-(FooterSize), SeekOrigin.End);
+          file.Seek(-FooterSize, SeekOrigin.End);
           originalSize = ReadInt64(file);
           dataSize     = file.Length - FooterSize;
           if((dataSize & 15) == 0 && originalSize <= dataSize && originalSize >= dataSize - 15) // quick checks to make sure it resembles a properly formatted file
           {
-            iv = Read(file, 16, true);
-            byte[] verification   = Read(file, 16, true);
+            iv = Read(file, BlockSize, true);
+            byte[] verification   = Read(file, SaltSize, true);
             byte[] correctHash    = Read(file, HashSize, true);
             using(SHA1 hash = SHA1.Create()) // check the hash
             {
@@ -310,16 +310,16 @@ static class Program
       // now, if we're encrypting, add the footer to the end of the file
       if(command == Command.Encrypt)
       {
-        byte[] verification = new byte[16];
+        byte[] verification = new byte[SaltSize];
         rng.GetBytes(verification);
         Write(file, originalSize);
-        file.Write(aes.IV, 0, 16);
-        file.Write(verification, 0, 16);
+        file.Write(aes.IV, 0, BlockSize);
+        file.Write(verification, 0, SaltSize);
         using(SHA1 hash = SHA1.Create())
         {
           hash.TransformBlock(key, 0, key.Length, null, 0);
-          hash.TransformBlock(aes.IV, 0, 16, null, 0);
-          hash.TransformFinalBlock(verification, 0, 16);
+          hash.TransformBlock(aes.IV, 0, BlockSize, null, 0);
+          hash.TransformFinalBlock(verification, 0, SaltSize);
           file.Write(hash.Hash, 0, HashSize);
         }
       }
