@@ -90,11 +90,11 @@ namespace BrameRio.ProdEdit
                         byte[] name = new byte[9];
                         for (int i = 0; i < files.Length; i++)
                         {
-                            string s = Path.GetFileNameWithoutExtension(files[i]).ToUpperInvariant();
-                            if (s.Length == 0 || Encoding.ASCII.GetByteCount(s) > 8)
+                            string imageName = Path.GetFileNameWithoutExtension(files[i]).ToUpperInvariant();
+                            if (imageName.Length == 0 || Encoding.ASCII.GetByteCount(imageName) > 8)
                                 throw new ArgumentException(files[i] + " must have a name from 1 to 8 low ASCII characters (excluding the extension).");
 
-                            Encoding.ASCII.GetBytes(s, 0, s.Length, name, 0);
+                            Encoding.ASCII.GetBytes(imageName, 0, imageName.Length, name, 0);
                             imgWriter.Write(name, 0, name.Length);
                             imgWriter.Write(offset + i * 14404);
                             palWriter.Write(name, 0, name.Length);
@@ -184,22 +184,21 @@ namespace BrameRio.ProdEdit
 
             Bitmap bmp = new Bitmap(width, height, PixelFormat.Format8bppIndexed);
             ColorPalette pal = bmp.Palette;
-            int i;
-            for (i = 0; i < colors.Length; i++)
+            for (int i = 0; i < colors.Length; i++)
                 pal.Entries[i] = colors[i];
 
             bmp.Palette = pal;
 
             BitmapData data = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
             byte* pixels = (byte*)data.Scan0.ToPointer();
-            for (int h = 0; h < height; h++)
+            for (int y = 0; y < height; y++)
             {
-                for (i = 0; i < width; i++)
+                for (int x = 0; x < width; x++)
                 {
                     int pixel = imgFile.ReadByte();
                     if (pixel < 0)
                         throw new InvalidDataException("Invalid image data.");
-                    pixels[i] = (byte)pixel;
+                    pixels[x] = (byte)pixel;
                 }
                 pixels += data.Stride;
             }
