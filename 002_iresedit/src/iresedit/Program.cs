@@ -270,8 +270,8 @@ namespace BrameRio.IResEdit {
             byte[] imgBytes = new byte[bmp.Width * bmp.Height];
             unsafe {
                 byte* imgPtr = (byte*)data.Scan0.ToPointer();
-                int y = 0, i = 0;
-                for (; y < bmp.Height; y++) {
+                int i = 0;
+                for (int y = 0; y < bmp.Height; y++) {
                     for (int x = 0; x < bmp.Width; x++) {
                         imgBytes[i++] = imgPtr[x];
                     }
